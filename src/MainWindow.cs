@@ -445,7 +445,10 @@ namespace SolvaLio.PdfReader {
             Title = System.IO.Path.GetFileNameWithoutExtension(_doc.Path) + " - 元圭PDF阅读器";
             // Layout has to run first so the new image sizes are in the extent. Otherwise the
             // vertical scroll below is clamped to the old extent.
+            // UpdateLayout 触发的 ScrollChanged 会按旧滚动位置改写 _pageIndex，先记下目标页
+            int targetPage = _pageIndex;
             _scroll.UpdateLayout();
+            _pageIndex = targetPage;
             _scroll.ScrollToVerticalOffset(PageOffset(_pageIndex));
             // This is set after scrolling, because the ScrollChanged handler runs
             // RenderVisibleFlow, which also writes _flowVisiblePage.
@@ -487,6 +490,7 @@ namespace SolvaLio.PdfReader {
             }
             if (!gotLast) last = Math.Max(first, _flowImages.Length - 1);
             _flowVisiblePage = first;
+            _pageIndex = first; // 滚轮/滚动条翻到的页即当前页，缩放/旋转/翻页都从这里算
             // 页面框实时显示当前所在页码（与滚轮快速翻页同步）
             if (_pageBox != null) _pageBox.Text = (first + 1).ToString();
             if (_pageInfo != null) { _pageInfo.Text = (first + 1) + " / " + _doc.PageCount + " 页 · " + Math.Round(_zoom * 100) + "%"; }
