@@ -507,10 +507,10 @@ namespace SolvaLio.PdfReader {
 
         // 后台线程渲染完成后回到 UI 线程调用的回调，登记已渲染页并按距离淘汰过远的页
         private void OnFlowPageRendered(int index, long bytes) {
-            _flowRendered.Add(index);
             // The byte counter only grows through this callback and only shrinks in EvictFarPages.
             // RebuildFlowCore resets it together with _flowRendered.
-            _renderedBytes += bytes;
+            // 同一页可能被重复入队渲染（前一次结果尚未回到 UI 线程），已登记的页不重复计字节
+            if (_flowRendered.Add(index)) _renderedBytes += bytes;
             EvictFarPages(_flowVisiblePage);
         }
 

@@ -149,9 +149,9 @@ namespace SolvaLio.PdfReader
                     // The trailing slash matters: without it the relative "./name" would resolve
                     // against the parent folder.
                     Uri baseUri = new Uri("file:///" + dir.Replace('\\', '/') + "/");
-                    // The family name argument is not used here; WPF picks the family from the
-                    // font file itself.
-                    return new FontFamily(baseUri, "./" + fileName);
+                    // The reference is "location#family"; without the family part WPF would take
+                    // the file path as a family name.
+                    return new FontFamily(baseUri, "./" + fileName + "#" + family);
                 }
             }
             catch (Exception) { }

@@ -23,9 +23,8 @@ namespace SolvaLio.PdfReader
                 string sp = StorePath();
                 if (File.Exists(sp)) {
                     foreach (string l in File.ReadAllLines(sp, Encoding.UTF8)) {
-                        // Duplicate check compares the untrimmed line while the trimmed one is
-                        // stored, so entries differing only in spaces can both survive.
-                        if (l.Trim().Length > 0 && !list.Contains(l)) list.Add(l.Trim());
+                        // Duplicate check compares the trimmed line, the same text that is stored.
+                        if (l.Trim().Length > 0 && !list.Contains(l.Trim())) list.Add(l.Trim());
                     }
                 }
             } catch (Exception) { }
