@@ -155,7 +155,7 @@ namespace SolvaLio.PdfReader {
 
         // 单实例：接收第二实例传来的文件路径（WM_COPYDATA）
         private IntPtr WndProcHook(IntPtr hwnd, int msg, IntPtr wParam, IntPtr lParam, ref bool handled) {
-            if (msg == 0x4A) { // WM_COPYDATA
+            if (msg == SingleInstance.WM_COPYDATA) {
                 string path = SingleInstance.FromCopyData(lParam);
                 // Only paths ending in .pdf, compared case-insensitively, are accepted. handled
                 // stays false otherwise, so the message passes on.
@@ -748,9 +748,9 @@ namespace SolvaLio.PdfReader {
             // outgoing file's path.
             SavePosition(); // 开新文档前先保存当前阅读位置
             if (_doc == null) _doc = new PdfDoc();
-            // 返回 4 表示需要密码：弹出密码框，对同一 path 重试
+            // 返回 ERR_PASSWORD 表示需要密码：弹出密码框，对同一 path 重试
             int err = _doc.Open(path, null);
-            if (err == 4) {
+            if (err == Pdfium.ERR_PASSWORD) {
                 _pwdTries = 0;
                 while (true) {
                     // The third argument is true after the first wrong password. Two wrong entries
@@ -759,8 +759,8 @@ namespace SolvaLio.PdfReader {
                     bool? dr = dlg.ShowDialog();
                     if (dr != true) return;
                     err = _doc.Open(path, dlg.Password);
-                    if (err == 0) break;
-                    if (err == 4) {
+                    if (err == Pdfium.ERR_SUCCESS) break;
+                    if (err == Pdfium.ERR_PASSWORD) {
                         _pwdTries++;
                         if (_pwdTries >= 2) { System.Windows.MessageBox.Show(this, "密码错误次数已达上限（2 次）。\n请确认密码后重新打开文档。\n" + path, "元圭PDF阅读器"); return; }
                         continue;
@@ -768,7 +768,7 @@ namespace SolvaLio.PdfReader {
                     ShowOpenError(err, path);
                     return;
                 }
-            } else if (err != 0) { ShowOpenError(err, path); return; }
+            } else if (err != Pdfium.ERR_SUCCESS) { ShowOpenError(err, path); return; }
             if (!_privacy) RecentDocs.Push(path);
             // The reset here runs only after a successful open. A failed or cancelled open returns
             // earlier and leaves the current view state alone.
@@ -797,9 +797,9 @@ namespace SolvaLio.PdfReader {
         private void ShowOpenError(int err, string path) {
             string msg;
             switch (err) {
-                case 2: msg = "文件不存在或无法读取。"; break;
-                case 3: msg = "不是有效的 PDF 文档。"; break;
-                case 5: msg = "文档受安全策略限制，无法打开。"; break;
+                case Pdfium.ERR_FILE: msg = "文件不存在或无法读取。"; break;
+                case Pdfium.ERR_FORMAT: msg = "不是有效的 PDF 文档。"; break;
+                case Pdfium.ERR_SECURITY: msg = "文档受安全策略限制，无法打开。"; break;
                 default: msg = "打开失败（错误码 " + err + "）。"; break;
             }
             System.Windows.MessageBox.Show(this, msg + "\n" + path, "元圭PDF阅读器");
