@@ -22,9 +22,9 @@ using Microsoft.Win32;
 
 namespace SolvaLio.PdfReader {
     public class MainWindow : Window {
-        private const string ORANGE = "#F97316";
-        private const string TITLE_BG = "#F8FAFC";
-        private const string TEXT_DARK = "#1A1A1A";
+        private const string ORANGE = Palette.ORANGE;
+        private const string TITLE_BG = Palette.BG_MAIN;
+        private const string TEXT_DARK = Palette.FG_STRONG;
         private const int BIG_DOC_PAGES = 100;     // 大文档阈值（页）
         private const long CACHE_BUDGET_BYTES = 160L << 20; // 渲染缓存上限：约 160MB
         private const int CACHE_MAX_PAGES = 16;             // 同时缓存的页数上限
@@ -179,7 +179,7 @@ namespace SolvaLio.PdfReader {
             _root.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
             _root.RowDefinitions.Add(new RowDefinition { Height = new GridLength(28) });
 
-            var title = new Border { Background = new SolidColorBrush((Color)ColorConverter.ConvertFromString(TITLE_BG)), BorderBrush = new SolidColorBrush((Color)ColorConverter.ConvertFromString("#E0E0E0")), BorderThickness = new Thickness(0, 0, 0, 1) };
+            var title = new Border { Background = new SolidColorBrush((Color)ColorConverter.ConvertFromString(TITLE_BG)), BorderBrush = new SolidColorBrush((Color)ColorConverter.ConvertFromString(Palette.BORDER)), BorderThickness = new Thickness(0, 0, 0, 1) };
             var tBar = new DockPanel { LastChildFill = false };
             var dot = new Border { Width = 10, Height = 10, CornerRadius = new CornerRadius(5), Background = new SolidColorBrush((Color)ColorConverter.ConvertFromString(ORANGE)), Margin = new Thickness(14, 0, 8, 0), VerticalAlignment = VerticalAlignment.Center };
             DockPanel.SetDock(dot, Dock.Left); tBar.Children.Add(dot);
@@ -223,7 +223,7 @@ namespace SolvaLio.PdfReader {
                 e.Handled = true;
             };
             toolbar.Children.Add(_pageBox);
-            _pageInfo = new TextBlock { Text = "未打开文档", FontSize = 12, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(10, 0, 10, 0), Foreground = new SolidColorBrush((Color)ColorConverter.ConvertFromString("#666666")) };
+            _pageInfo = new TextBlock { Text = "未打开文档", FontSize = 12, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(10, 0, 10, 0), Foreground = new SolidColorBrush((Color)ColorConverter.ConvertFromString(Palette.FG_MUTED)) };
             toolbar.Children.Add(_pageInfo);
             toolbar.Children.Add(TBtn("＋", delegate { SetZoom(_zoom * 1.25); }, 30));
             toolbar.Children.Add(TBtn("－", delegate { SetZoom(_zoom / 1.25); }, 30));
@@ -237,25 +237,25 @@ namespace SolvaLio.PdfReader {
             Grid.SetRow(title, 0); _root.Children.Add(title);
 
             // 阅读区：连续滚动流
-            var viewport = new Border { Background = new SolidColorBrush((Color)ColorConverter.ConvertFromString("#525659")) };
+            var viewport = new Border { Background = new SolidColorBrush((Color)ColorConverter.ConvertFromString(Palette.CANVAS_BG)) };
             _scroll = new ScrollViewer { HorizontalScrollBarVisibility = ScrollBarVisibility.Auto, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
             _scroll.ScrollChanged += (s, e) => { RenderVisibleFlow(); };
             _scroll.PreviewMouseLeftButtonDown += OnPanStart;
             _scroll.PreviewMouseMove += OnPanMove;
             _scroll.PreviewMouseLeftButtonUp += OnPanEnd;
-            _flowPanel = new StackPanel { Background = new SolidColorBrush((Color)ColorConverter.ConvertFromString("#525659")) };
+            _flowPanel = new StackPanel { Background = new SolidColorBrush((Color)ColorConverter.ConvertFromString(Palette.CANVAS_BG)) };
             _scroll.Content = _flowPanel;
             viewport.Child = _scroll;
             Grid.SetRow(viewport, 1); _root.Children.Add(viewport);
                     PreviewMouseWheel += OnPreviewWheel;
 
             // 状态栏 + 广告
-            var status = new Border { Background = new SolidColorBrush((Color)ColorConverter.ConvertFromString(TITLE_BG)), BorderBrush = new SolidColorBrush((Color)ColorConverter.ConvertFromString("#E0E0E0")), BorderThickness = new Thickness(0, 1, 0, 0) };
+            var status = new Border { Background = new SolidColorBrush((Color)ColorConverter.ConvertFromString(TITLE_BG)), BorderBrush = new SolidColorBrush((Color)ColorConverter.ConvertFromString(Palette.BORDER)), BorderThickness = new Thickness(0, 1, 0, 0) };
             var sBar = new DockPanel { LastChildFill = true };
             _promo = new TextBlock { Text = PROMO_LINES[0], FontSize = 12, TextAlignment = TextAlignment.Center, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 10, 0), Foreground = new SolidColorBrush((Color)ColorConverter.ConvertFromString(ORANGE)), Cursor = System.Windows.Input.Cursors.Hand };
             _promo.MouseLeftButtonUp += (s, e) => OpenHelper();
             DockPanel.SetDock(_promo, Dock.Right); sBar.Children.Add(_promo);
-            var hint = new TextBlock { Text = "滚轮浏览 · Ctrl+滚轮缩放 · Ctrl+O 打开 · Ctrl+G 跳页", FontSize = 12, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(12, 0, 0, 0), Foreground = new SolidColorBrush((Color)ColorConverter.ConvertFromString("#666666")) };
+            var hint = new TextBlock { Text = "滚轮浏览 · Ctrl+滚轮缩放 · Ctrl+O 打开 · Ctrl+G 跳页", FontSize = 12, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(12, 0, 0, 0), Foreground = new SolidColorBrush((Color)ColorConverter.ConvertFromString(Palette.FG_MUTED)) };
             sBar.Children.Add(hint);
             status.Child = sBar;
             Grid.SetRow(status, 2); _root.Children.Add(status);
@@ -271,8 +271,8 @@ namespace SolvaLio.PdfReader {
         private Button Caption(string glyph, bool isClose) {
             // 内联按钮模板
             var btn = new Button { Content = glyph, FontSize = 12, Width = 44, Height = 46, BorderThickness = new Thickness(0), Focusable = false, Cursor = System.Windows.Input.Cursors.Hand, Background = Brushes.Transparent, Foreground = new SolidColorBrush((Color)ColorConverter.ConvertFromString(TEXT_DARK)) };
-            string hoverBg = isClose ? "#C42B1C" : "#E2E8F0"; // 关闭按钮红色底+白字，其余按钮浅灰底
-            string hoverFg = isClose ? "#FFFFFF" : TEXT_DARK;
+            string hoverBg = isClose ? Palette.CLOSE_HOVER : Palette.BTN_HOVER_SUBTLE; // 关闭按钮红色底+白字，其余按钮浅灰底
+            string hoverFg = isClose ? Palette.CLOSE_HOVER_FG : TEXT_DARK;
             var tpl = new ControlTemplate(typeof(Button));
             var bd = new FrameworkElementFactory(typeof(Border));
             bd.Name = "bd"; bd.SetValue(Border.BackgroundProperty, Brushes.Transparent);
@@ -694,7 +694,7 @@ namespace SolvaLio.PdfReader {
         private void ApplyPrivacyVisual() {
             if (_privacyBtn == null) return;
             _privacyBtn.Content = _privacy ? "隐私 开" : "隐私";
-            _privacyBtn.Foreground = new SolidColorBrush((Color)ColorConverter.ConvertFromString(_privacy ? "#C2410C" : TEXT_DARK));
+            _privacyBtn.Foreground = new SolidColorBrush((Color)ColorConverter.ConvertFromString(_privacy ? Palette.ORANGE_TEXT : TEXT_DARK));
         }
 
         private void OnLoaded(object sender, RoutedEventArgs e) {
