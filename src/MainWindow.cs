@@ -112,7 +112,7 @@ namespace SolvaLio.PdfReader {
             StateChanged += delegate {
                 // The 8 DIP margin only applies while maximized and offsets the custom-chrome
                 // window's frame at the screen edges.
-                if (!(_root == null)) {
+                if (_root != null) {
                     _root.Margin = WindowState == WindowState.Maximized
                         ? new Thickness(8)
                         : new Thickness(0);
@@ -308,8 +308,7 @@ namespace SolvaLio.PdfReader {
             var menu = new ContextMenu();
             // In privacy mode the stored list is not even loaded. The menu shows only the notice.
             if (_privacy) {
-                var pr2 = new MenuItem { Header = "（隐私模式已开启，不显示历史）", IsEnabled = false };
-                menu.Items.Add(pr2);
+                menu.Items.Add(new MenuItem { Header = "（隐私模式已开启，不显示历史）", IsEnabled = false });
                 menu.PlacementTarget = _recentBtn;
                 menu.Placement = System.Windows.Controls.Primitives.PlacementMode.Bottom;
                 menu.IsOpen = true;
@@ -317,8 +316,7 @@ namespace SolvaLio.PdfReader {
             }
             var recent = RecentDocs.Load();
             if (recent.Count == 0) {
-                var mi = new MenuItem { Header = "（暂无最近文档）", IsEnabled = false };
-                menu.Items.Add(mi);
+                menu.Items.Add(new MenuItem { Header = "（暂无最近文档）", IsEnabled = false });
             } else {
                 foreach (var p in recent) {
                     var mi = new MenuItem { Header = System.IO.Path.GetFileName(p), ToolTip = p };
@@ -412,7 +410,7 @@ namespace SolvaLio.PdfReader {
                     // The display size is the pixel size divided back by the DPI factor, so 1224
                     // px at 1.5 shows as 816 DIPs. Each bitmap pixel then maps to one screen
                     // pixel.
-                    var img = new Image { Width = Math.Max(1, pxw / (double)_dpi), Height = Math.Max(1, pxh / (double)_dpi), Stretch = System.Windows.Media.Stretch.Fill, HorizontalAlignment = HorizontalAlignment.Center };
+                    var img = new Image { Width = Math.Max(1, pxw / _dpi), Height = Math.Max(1, pxh / _dpi), Stretch = System.Windows.Media.Stretch.Fill, HorizontalAlignment = HorizontalAlignment.Center };
                     // The first page's top margin is 8 and every other page's top and bottom
                     // margins are 6. PageOffset and RenderVisibleFlow assume exactly this layout
                     // (8 plus height plus 12 per page), so changing these margins desynchronizes
@@ -686,8 +684,7 @@ namespace SolvaLio.PdfReader {
             try {
                 if (_privacy || _doc == null || string.IsNullOrEmpty(_doc.Path)) return;
                 // Positions are stored 1-based and read back 1-based in OpenFileCore.
-                int off = _flowVisiblePage + 1;
-                Positions.Set(_doc.Path, off, _zoom);
+                Positions.Set(_doc.Path, _flowVisiblePage + 1, _zoom);
             } catch (Exception) { }
         }
 

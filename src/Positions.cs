@@ -40,12 +40,12 @@ namespace SolvaLio.PdfReader
                     if (i <= 0) continue;
                     string path = raw.Substring(0, i);
                     string vals = raw.Substring(i + 1);
-                    string[] et = vals.Split('|');
+                    string[] fields = vals.Split('|');
                     ReadPos rp = new ReadPos();
-                    int pg; rp.Page = (et.Length > 0 && int.TryParse(et[0], out pg) && pg > 0) ? pg : 1;
+                    int pg; rp.Page = (fields.Length > 0 && int.TryParse(fields[0], out pg) && pg > 0) ? pg : 1;
                     // Invariant culture matches Format, so decimal commas in some locales don't
                     // break parsing.
-                    double zm; rp.Zoom = (et.Length > 1 && double.TryParse(et[1], NumberStyles.Float, CultureInfo.InvariantCulture, out zm) && zm > 0) ? zm : 0.0;
+                    double zm; rp.Zoom = (fields.Length > 1 && double.TryParse(fields[1], NumberStyles.Float, CultureInfo.InvariantCulture, out zm) && zm > 0) ? zm : 0.0;
                     list.Add(new KeyValuePair<string, ReadPos>(path, rp));
                 }
             }
