@@ -24,7 +24,8 @@ namespace SolvaLio.PdfReader
                 if (File.Exists(sp)) {
                     foreach (string l in File.ReadAllLines(sp, Encoding.UTF8)) {
                         // Duplicate check compares the trimmed line, the same text that is stored.
-                        if (l.Trim().Length > 0 && !list.Contains(l.Trim())) list.Add(l.Trim());
+                        string entry = l.Trim();
+                        if (entry.Length > 0 && !list.Contains(entry)) list.Add(entry);
                     }
                 }
             } catch (Exception) { }
